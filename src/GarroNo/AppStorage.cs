@@ -67,6 +67,7 @@ namespace GarroNo
 
                         ImportText(destination, legacyDirectory, "language.json", 16 * 1024);
                         ImportText(destination, legacyDirectory, "device-id.txt", 4096);
+                        ImportSettings(destination, legacyDirectory);
                         string portableRoot = Path.Combine(
                             AppDomain.CurrentDomain.BaseDirectory, "data");
                         ImportText(destination, portableRoot, "language.json", 16 * 1024);

@@ -118,11 +118,19 @@ namespace GarroNo
         public void Save(Settings value)
         {
             System.IO.Directory.CreateDirectory(directory);
+            Write(path, new JavaScriptSerializer().Serialize(value));
+        }
+
+        /// <summary>
+        /// Writes through a temporary file, so a reader never sees a half-written file.
+        /// </summary>
+        internal static void Write(string path, string contents)
+        {
             string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 System.IO.File.WriteAllText(temp,
-                    new JavaScriptSerializer().Serialize(value),
+                    contents,
                     new UTF8Encoding(false));
                 if (System.IO.File.Exists(path))
                 {

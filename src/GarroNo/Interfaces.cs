@@ -32,7 +32,7 @@ namespace GarroNo {
     }
 
     public enum HeartbeatFailureKind { Transient, Rejected, Canceled }
-    public enum RuntimeState { Stopped, Starting, Running, Failed }
+    public enum RuntimeState { Stopped, Starting, Running, Failed, Cancelled }
 
     internal static class RuntimePackage {
         /// <summary>

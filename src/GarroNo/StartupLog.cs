@@ -21,6 +21,9 @@ internal sealed class StartupLog
     };
     internal const int MaximumFiles = 64;
     internal const int MaximumFileBytes = 65536;
+    // The diagnostics Collector reads startup logs from this folder.
+    internal static string Folder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MO", "StartupDiagnostics");
 
     private readonly string root;
     private readonly string file;
@@ -43,7 +46,7 @@ internal sealed class StartupLog
         try
         {
             return Begin(
-                Path.Combine(AppStorage.Root, "StartupDiagnostics"),
+                Folder,
                 () => DateTimeOffset.UtcNow);
         }
         catch
@@ -129,7 +132,7 @@ internal sealed class StartupLog
                 return;
             }
             var log = new StartupLog(
-                Path.Combine(AppStorage.Root, "StartupDiagnostics"), id,
+                Folder, id,
                 () => DateTimeOffset.UtcNow);
             if (File.Exists(log.file))
             {
