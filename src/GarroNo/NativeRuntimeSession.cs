@@ -84,9 +84,9 @@ namespace GarroNo
             {
                 if (await Task.WhenAny(ready.Task, Task.Delay(timeout, delay.Token)) == ready.Task)
                 {
+                    delay.Cancel();
                     // An exit before ready surfaces here as its RuntimeStartException.
                     await ready.Task;
-                    delay.Cancel();
                     Record(attempt, "ready");
                     Raise(new RuntimeStateEventArgs(RuntimeState.Running));
                     return;
