@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 
+// Mono makes the user's data-protection key on first use; tests run in parallel on a new machine
+// could each make their own and then fail to read what another protected.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GarroNo.Tests
 {
     /// <summary>
