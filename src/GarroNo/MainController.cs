@@ -623,6 +623,8 @@ namespace GarroNo
                         runtimeStarted = false; runtimeExitCode = e.State == RuntimeState.Failed ? e.ExitCode : null;
                         runtimeMessageKey = e.State == RuntimeState.Failed
                             ? RuntimeErrorKey(e.ExitCode, e.ErrorKey) : "runtime.stopped";
+                        // The window hidden while the runtime ran comes back when it stops.
+                        if (!window.IsVisible) { window.Show(); window.WindowState = WindowState.Normal; }
                         if (e.State == RuntimeState.Failed
                             && (e.ExitCode != 1223 || e.ExitCode == null))
                         {
@@ -692,8 +694,8 @@ namespace GarroNo
                 runtimeStarted = runtime.IsActive;
                 if (runtimeStarted) runtimeMessageKey = "runtime.active";
                 else if (runtimeMessageKey == "runtime.starting") runtimeMessageKey = "runtime.stopped";
-                // The window is hidden only while the runtime is active. UpdateTime shows it again
-                // when the authorization ends.
+                // The window is hidden only while the runtime is active. It is shown again when the
+                // runtime stops (OnRuntimeStateChanged) or the authorization ends (UpdateTime).
                 if (runtimeStarted) window.Hide();
             }
             catch (OperationCanceledException) { }
