@@ -159,7 +159,7 @@ internal sealed class StartupLog
             data["utc"] = clock().ToUniversalTime().ToString("O");
             data["attempt_id"] = AttemptId;
             data["stage"] = stage;
-            data["runtime_sha256"] = "5aca147835387bd84aab27971ecec43e67181281157702c3df068faf06b66141";
+            data["runtime_sha256"] = RuntimePackage.Sha256;
             data["launcher_version"] = Assembly.GetExecutingAssembly()
                 .GetName().Version.ToString();
             data["launcher_build"] = "local-state-repair-20261119";
