@@ -47,7 +47,7 @@ namespace GarroNo
             {
                 throw LauncherException.Localized("error.cardMissing");
             }
-            // The length is checked after trimming, matching the value sent at 54.
+            // The length is checked after trimming, matching the value that is sent.
             if (card.Trim().Length > 512)
             {
                 throw LauncherException.Localized("error.cardLength");
