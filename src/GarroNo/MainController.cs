@@ -98,8 +98,7 @@ namespace GarroNo
             Languages = languages;
             if (string.IsNullOrWhiteSpace(dataDirectory) || !System.IO.Path.IsPathRooted(dataDirectory))
                 throw new ArgumentException("Absolute configuration directory required.");
-            string dataDir = dataDirectory;
-            store = new SettingsStore(dataDir);
+            store = new SettingsStore(dataDirectory);
             settings = new Settings();
             UI<Button>("CloseButton").Click += delegate { window.Close(); };
             UI<Button>("MinimizeButton").Click += delegate { window.WindowState = WindowState.Minimized; };
@@ -145,7 +144,7 @@ namespace GarroNo
             window.Activated += delegate { LocalLanguageService named = Languages as LocalLanguageService; if(named!=null) named.RefreshSystemLanguage(); };
             try
             {
-                device = DeviceIdentity.Get(dataDir);
+                device = DeviceIdentity.Get(dataDirectory);
                 settings = store.Load();
                 if (string.IsNullOrWhiteSpace(settings.ServiceUrl)) settings.ServiceUrl = "https://service.example";
                 apiKey = SettingsStore.Unprotect(settings.ApiKeyProtected);
@@ -181,7 +180,6 @@ namespace GarroNo
             // Match each UI script with its operating-system font; the fallback
             // family keeps other scripts legible.
             string localizedFont = language == "ja-JP" ? "Yu Gothic UI" : language == "ko-KR" ? "Malgun Gothic" : language == "en-US" ? "Segoe UI" : "Microsoft YaHei UI";
-            // The fallback family covers scripts the chosen font lacks.
             window.FontFamily = new FontFamily(localizedFont + ", Global User Interface");
             UI<TextBlock>("LanguageLabel").Text = LanguageCodes.NativeName(language);
             UI<Button>("LanguageButton").IsEnabled = Languages.CanSelectLanguage;
@@ -346,8 +344,8 @@ namespace GarroNo
                 row.Children.Add(text);
                 // Language codes must have at least two characters; the "auto" row never reaches
                 // here.
-                TextBlock code2 = new TextBlock { Text = code.Substring(0,2).ToUpperInvariant(), FontFamily = new FontFamily("Segoe UI"), FontSize = 10, Foreground=(Brush)new BrushConverter().ConvertFromString("#A5AEBA"), VerticalAlignment=VerticalAlignment.Center };
-                Grid.SetColumn(code2, 1); row.Children.Add(code2);
+                TextBlock codeLabel = new TextBlock { Text = code.Substring(0,2).ToUpperInvariant(), FontFamily = new FontFamily("Segoe UI"), FontSize = 10, Foreground=(Brush)new BrushConverter().ConvertFromString("#A5AEBA"), VerticalAlignment=VerticalAlignment.Center };
+                Grid.SetColumn(codeLabel, 1); row.Children.Add(codeLabel);
             }
             MenuItem item = new MenuItem { Header = row, Tag = code, IsCheckable = true, IsChecked = Languages.Preference == code, Style=(Style)window.FindResource("LanguageItem") };
             AutomationProperties.SetName(item, title);
@@ -383,12 +381,12 @@ namespace GarroNo
         private async Task SaveSettingsAsync() 
         {
             try {
-                string u=UI<TextBox>("ServerBox").Text.Trim(); Endpoint.Verify(u);
+                string url=UI<TextBox>("ServerBox").Text.Trim(); Endpoint.Verify(url);
                 string key=UI<PasswordBox>("ApiKeyBox").Password.Trim();
                 if(string.IsNullOrWhiteSpace(key) || key.Contains("\r") || key.Contains("\n")) throw LauncherException.Localized("error.apiInvalid");
-                bool configurationChanged = settings.ServiceUrl != u || apiKey != key;
+                bool configurationChanged = settings.ServiceUrl != url || apiKey != key;
                 // Changing the server or key forgets the remembered card.
-                Settings updated = new Settings { ServiceUrl=u, ApiKeyProtected=SettingsStore.Protect(key), RememberCard=!configurationChanged && settings.RememberCard, CardProtected=configurationChanged ? "" : settings.CardProtected };
+                Settings updated = new Settings { ServiceUrl=url, ApiKeyProtected=SettingsStore.Protect(key), RememberCard=!configurationChanged && settings.RememberCard, CardProtected=configurationChanged ? "" : settings.CardProtected };
                 store.Save(updated); settings=updated; apiKey=key;
                 if (configurationChanged)
                 {
