@@ -624,7 +624,7 @@ namespace GarroNo
                         // The window hidden while the runtime ran comes back when it stops.
                         if (!window.IsVisible) { window.Show(); window.WindowState = WindowState.Normal; }
                         if (e.State == RuntimeState.Failed
-                            && (e.ExitCode != 1223 || e.ExitCode == null))
+                            && e.ExitCode != 1223)
                         {
                             pendingDiagnosticGeneration = generation;
                             pendingDiagnosticCode = e.ExitCode;
